@@ -1,0 +1,10 @@
+namespace Garretor.Comms.Accessors
+{
+    public enum CCLinkClientStatus
+    {
+        Closed,
+        Connecting,
+        Connected,
+        ConnectFailed,
+    }
+}

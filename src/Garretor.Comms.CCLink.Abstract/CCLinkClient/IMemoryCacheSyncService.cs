@@ -1,0 +1,9 @@
+namespace Garretor.Comms.CCLink
+{
+    public interface IMemoryCacheSyncService
+    {
+        void Start();
+
+        void Stop();
+    }
+}
