@@ -212,6 +212,62 @@ namespace Garretor.Comms.CCLink.Tests
             Assert.Equal(new[] { ("Write", W(500), (object)(short)5, ExecuteCode.Succeed), ("Read", W(500), (short)5, ExecuteCode.Succeed) }, _recorder.Records);
         }
 
+        [Fact]
+        public void J9_CacheBlocksSyncWithThePlc()
+        {
+            var direct = Open(new CCLinkConfig { CacheConfig = new CacheConfig { Enable = false } }).DataAccessor;
+            var cached = Open(new CCLinkConfig
+            {
+                CacheConfig = new CacheConfig
+                {
+                    CacheBlocks = new[]
+                    {
+                        new CacheBlockConfig { CacheBlockType = CacheBlockType.Read, Address = W(1000), Count = 20 },
+                        new CacheBlockConfig { CacheBlockType = CacheBlockType.Write, Address = W(2000), Count = 10 },
+                        new CacheBlockConfig { CacheBlockType = CacheBlockType.Read, Address = B(512), Count = 64 },
+                    }
+                }
+            });
+
+            direct.Write(W(1005), 42);
+            direct.Write(B(560), 0b100);
+            Assert.True(WaitFor(() => cached.DataAccessor.Read(W(1005)).Result == 42 && cached.SignalAccessor.ReadBool(B(562)).Result));
+            Assert.Equal(ExecuteCode.Succeed, cached.DataAccessor.Write(W(2003), 7).Code);
+            Assert.True(WaitFor(() => direct.Read(W(2003)).Result == 7));
+
+            // 块之后的地址直接访问PLC
+            direct.Write(W(1020), 99);
+            direct.Write(B(576), 1);
+            Assert.Equal(99, cached.DataAccessor.Read(W(1020)).Result);
+            Assert.True(cached.SignalAccessor.ReadBool(B(576)).Result);
+            Assert.Equal(ExecuteCode.Succeed, cached.DataAccessor.Write(W(2010), 11).Code);
+            Assert.Equal(11, direct.Read(W(2010)).Result);
+        }
+
+        [Fact]
+        public void J10_ProxyForwardsFramesToThePlc()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var accessor = Open(new CCLinkConfig { ProxyServiceConfig = new ProxyServiceConfig { Enable = true, ListenIP = "127.0.0.1", Port = port } });
+            accessor.DataAccessor.Write(W(100), 0x1234);
+
+            using (var client = new TcpClient())
+            {
+                Assert.True(WaitFor(() => { try { client.Connect(IPAddress.Loopback, port); return true; } catch (SocketException) { return false; } }));
+                var stream = client.GetStream();
+                stream.Write(new byte[] { 0x50, 0, 0, 0xFF, 0xFF, 3, 0, 12, 0, 16, 0, 1, 4, 0, 0, 100, 0, 0, 0xB4, 1, 0 });
+                var response = new byte[13];
+                stream.ReadExactly(response);
+                Assert.Equal(new byte[] { 0xD0, 0, 0, 0xFF, 0xFF, 3, 0, 4, 0, 0, 0, 0x34, 0x12 }, response);
+            }
+
+            accessor.Dispose();
+            Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, port));
+        }
+
         private class ListRecorder : IRecorder
         {
             public List<(string, CCLinkAddress, object, ExecuteCode)> Records { get; } = new List<(string, CCLinkAddress, object, ExecuteCode)>();

@@ -119,7 +119,7 @@ namespace Garretor.Comms.CCLink
         {
             return _config.CacheConfig.CacheBlocks.FindIndex(block => block.Address.Area == address.Area
                                                                 && block.Address.Address <= address.Address
-                                                                && !(block.Address.Address + block.Count < address.Address));
+                                                                && !(block.Address.Address + block.Count <= address.Address));
         }
 
         /// <summary>
