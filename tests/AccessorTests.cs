@@ -268,6 +268,22 @@ namespace Garretor.Comms.CCLink.Tests
             Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, port));
         }
 
+        [Fact]
+        public void J11_ReconnectsAfterThePlcComesBack()
+        {
+            var data = Open(new CCLinkConfig { ReconnectInterval = 100 });
+            data.DataAccessor.Write(W(600), 60);
+
+            _plc.Stop();
+            Assert.Equal(ExecuteCode.Failed, data.DataAccessor.Read(W(600)).Code);
+            Assert.NotEqual(CCLinkClientStatus.Connected, data.Status);
+            Thread.Sleep(300);
+            _plc.Start(_plc.Port);
+
+            Assert.True(WaitFor(() => data.Status == CCLinkClientStatus.Connected));
+            Assert.Equal(60, data.DataAccessor.Read(W(600)).Result);
+        }
+
         private class ListRecorder : IRecorder
         {
             public List<(string, CCLinkAddress, object, ExecuteCode)> Records { get; } = new List<(string, CCLinkAddress, object, ExecuteCode)>();

@@ -67,7 +67,7 @@ namespace Garretor.Comms.CCLink
 
                     ReConnectAsync();
                 }
-                else if (IsOpen)
+                else if (IsOpen && !_isReConnecting)
                 {
                     _logger.LogError(se, nameof(Connect));
                     throw se;
