@@ -21,15 +21,9 @@ namespace Garretor.Comms.Accessors
             Check.NotNull(config, nameof(config));
             Check.NotNull(logger, nameof(logger));
 
-            Config = config;
             _recorder = recorder;
             _logger = logger;
         }
-
-        /// <summary>
-        /// 配置信息
-        /// </summary>
-        protected TConfig Config { get; }
 
         /// <summary>
         /// 处理读取结果
