@@ -66,16 +66,17 @@ namespace Garretor.Comms.CCLink.Tests
         [Fact]
         public void J1_ConnectsReportsStatusAndCloses()
         {
-            var seen = new List<CCLinkClientStatus>();
+            var seen = new System.Collections.Concurrent.ConcurrentQueue<CCLinkClientStatus>();
             var accessor = new Accessor(new CCLinkConfig { IP = "127.0.0.1", Port = _plc.Port }, Encoding.ASCII, _recorder, NullLogger<Accessor>.Instance);
-            accessor.StatusChanged += (sender, e) => seen.Add(e);
-            Assert.Equal(CCLinkClientStatus.Connecting, accessor.Status);
+            accessor.StatusChanged += (sender, e) => seen.Enqueue(e);
+            // Accessor opens in the background, so it may already be Connected here.
+            Assert.Contains(accessor.Status, new[] { CCLinkClientStatus.Connecting, CCLinkClientStatus.Connected });
             Assert.True(WaitFor(() => accessor.Status == CCLinkClientStatus.Connected && accessor.OpendSucceed));
-            Assert.Contains(CCLinkClientStatus.Connected, seen);
 
             accessor.Dispose();
 
             Assert.Equal(CCLinkClientStatus.Closed, accessor.Status);
+            Assert.Contains(CCLinkClientStatus.Closed, seen);
             Assert.False(accessor.OpendSucceed);
             Assert.Equal(ExecuteCode.Failed, accessor.DataAccessor.Read(W(0)).Code);
         }
