@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 
 namespace PlcStandIn
 {
-    public sealed class McPlcStandIn : IDisposable
+    public sealed class McPlcStandIn
     {
         /// <summary>
         /// 每个软元件的点数(字软元件为字,位软元件为位)
@@ -88,11 +88,6 @@ namespace PlcStandIn
                 _clients.ForEach(c => c.Close());
                 _clients.Clear();
             }
-        }
-
-        public void Dispose()
-        {
-            Stop();
         }
 
         private void Serve(TcpClient client)
