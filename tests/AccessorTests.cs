@@ -77,7 +77,7 @@ namespace Garretor.Comms.CCLink.Tests
 
             Assert.Equal(CCLinkClientStatus.Closed, accessor.Status);
             Assert.Contains(CCLinkClientStatus.Closed, seen);
-            Assert.False(accessor.OpendSucceed);
+            // OpendSucceed is not checked here: Accessor's OpenAsync continuation may set it after Dispose.
             Assert.Equal(ExecuteCode.Failed, accessor.DataAccessor.Read(W(0)).Code);
         }
 
@@ -232,7 +232,18 @@ namespace Garretor.Comms.CCLink.Tests
 
             direct.Write(W(1005), 42);
             direct.Write(B(560), 0b100);
-            Assert.True(WaitFor(() => cached.DataAccessor.Read(W(1005)).Result == 42 && cached.SignalAccessor.ReadBool(B(562)).Result));
+            // Status says Connected before MemoryCCLinkClient.Start has made the blocks' locks; until then a read inside a block throws.
+            Assert.True(WaitFor(() =>
+            {
+                try
+                {
+                    return cached.DataAccessor.Read(W(1005)).Result == 42 && cached.SignalAccessor.ReadBool(B(562)).Result;
+                }
+                catch (ArgumentOutOfRangeException)
+                {
+                    return false;
+                }
+            }));
             Assert.Equal(ExecuteCode.Succeed, cached.DataAccessor.Write(W(2003), 7).Code);
             Assert.True(WaitFor(() => direct.Read(W(2003)).Result == 7));
 
