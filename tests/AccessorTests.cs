@@ -274,6 +274,15 @@ namespace Garretor.Comms.CCLink.Tests
                 var response = new byte[13];
                 stream.ReadExactly(response);
                 Assert.Equal(new byte[] { 0xD0, 0, 0, 0xFF, 0xFF, 3, 0, 4, 0, 0, 0, 0x34, 0x12 }, response);
+
+                // 分段到达的帧与连在一起的两帧各自转发
+                var frame = new byte[] { 0x50, 0, 0, 0xFF, 0xFF, 3, 0, 12, 0, 16, 0, 1, 4, 0, 0, 100, 0, 0, 0xB4, 1, 0 };
+                stream.Write(frame, 0, 5);
+                Thread.Sleep(100);
+                stream.Write(frame.Skip(5).Concat(frame).ToArray());
+                var responses = new byte[26];
+                stream.ReadExactly(responses);
+                Assert.Equal(response.Concat(response), responses);
             }
 
             accessor.Dispose();
@@ -289,11 +298,25 @@ namespace Garretor.Comms.CCLink.Tests
             _plc.Stop();
             Assert.Equal(ExecuteCode.Failed, data.DataAccessor.Read(W(600)).Code);
             Assert.NotEqual(CCLinkClientStatus.Connected, data.Status);
-            Thread.Sleep(300);
+            Assert.Equal(ExecuteCode.Failed, data.SignalAccessor.WriteBool(B(640), true).Code);
+            Assert.Equal(ExecuteCode.Failed, data.SignalAccessor.WriteBools(B(650), new[] { true, true }).Code);
+            // PLC未启动时打开的缓存客户端,PLC启动后也要连上并同步缓存块
+            var log = new ListLoggerFactory();
+            Garretor.Logging.LoggerFactory.Instance = log;
+            var cached = new Accessor(new CCLinkConfig { IP = "127.0.0.1", Port = _plc.Port, ReconnectInterval = 100, CacheConfig = new CacheConfig { CacheBlocks = new[] { new CacheBlockConfig { CacheBlockType = CacheBlockType.Read, Address = W(600), Count = 1 } } } }, Encoding.ASCII, _recorder, NullLogger<Accessor>.Instance);
+            Garretor.Logging.LoggerFactory.Instance = NullLoggerFactory.Instance;
+            _accessors.Add(cached);
+            Assert.True(WaitFor(() => log.Lines.ToArray().Any(l => l.StartsWith("Error"))));
             _plc.Start(_plc.Port);
 
             Assert.True(WaitFor(() => data.Status == CCLinkClientStatus.Connected));
             Assert.Equal(60, data.DataAccessor.Read(W(600)).Result);
+            // 失败的写入重试时再次写入
+            Assert.Equal(ExecuteCode.Succeed, data.SignalAccessor.WriteBool(B(640), true).Code);
+            Assert.True(data.SignalAccessor.ReadBool(B(640)).Result);
+            Assert.Equal(ExecuteCode.Succeed, data.SignalAccessor.WriteBools(B(650), new[] { true, true }).Code);
+            Assert.Equal(new[] { true, true }, data.SignalAccessor.ReadBools(B(650), 2).Result);
+            Assert.True(WaitFor(() => cached.Status == CCLinkClientStatus.Connected && cached.DataAccessor.Read(W(600)).Result == 60));
         }
 
         private class ListRecorder : IRecorder

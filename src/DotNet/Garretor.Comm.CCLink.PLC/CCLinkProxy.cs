@@ -127,11 +127,14 @@ namespace Garretor.Comms.CCLink
                 while (_isStarted)
                 {
                     var buffer = _buffers.GetOrAdd(tcpClient, key => new Byte[_bufferLength]);
-                    int readCnt = await tcpClient.GetStream().ReadAsync(buffer, 0, buffer.Length);
-                    if (readCnt == 0)
+                    int readCnt = await tcpClient.GetStream().ReadAtLeastAsync(new Memory<byte>(buffer, 0, 9), 9, false);
+                    if (readCnt < 9)
                     {
                         break;
                     }
+                    //按3E帧头中的请求数据长度读取完整的一帧
+                    readCnt += BitConverter.ToUInt16(buffer, 7);
+                    await tcpClient.GetStream().ReadExactlyAsync(buffer, 9, readCnt - 9);
                     if (_ccLinkClient.TryWriteRaw(new ArraySegment<byte>(buffer, 0, readCnt), out Byte[] recv))
                     {
                         tcpClient.GetStream().Write(recv, 0, recv.Length);

@@ -107,6 +107,7 @@ namespace Garretor.Comms.CCLink
                 Start();
                 return true;
             }
+            Start(); //首次连接失败时内层客户端会重连,缓存同步也要运行
             return false;
         }
 
@@ -274,7 +275,6 @@ namespace Garretor.Comms.CCLink
                             catch (Exception ex)
                             {
                                 _logger.LogError(ex, $"PLC.CCLink同步数据异常,i:{i},bufferLength:{_localBuffer[i].Length},result:{result?.ToJson()}");
-                                throw ex;
                             }
 
                         }

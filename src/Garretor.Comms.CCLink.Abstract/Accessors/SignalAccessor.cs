@@ -61,11 +61,11 @@ namespace Garretor.Comms.Accessors
                     var shorts = bs.ToShorts();
                     //回写
                     var ret = this._ccLinkClient.WriteData(address, shorts);
-                    return HandleWriteResult(ret, address, value, ifWriteAccessRecord);
+                    return HandleWriteResult(RemoveCacheIfError(ret, address, 1), address, value, ifWriteAccessRecord);
                 }
                 else
                 {
-                    return HandleWriteResult(rRet, address, value, ifWriteAccessRecord);
+                    return HandleWriteResult(RemoveCacheIfError(rRet, address, 1), address, value, ifWriteAccessRecord);
                 }
             }
 
@@ -172,11 +172,11 @@ namespace Garretor.Comms.Accessors
                     var shortData = valuesCache.ToShorts();
                     //回写
                     var ret = this._ccLinkClient.WriteData(address, shortData);
-                    return HandleWriteResult(ret, address, values, ifWriteAccessRecord);
+                    return HandleWriteResult(RemoveCacheIfError(ret, address, values.Length), address, values, ifWriteAccessRecord);
                 }
                 else
                 {
-                    return HandleWriteResult(rRet, address, values, ifWriteAccessRecord);
+                    return HandleWriteResult(RemoveCacheIfError(rRet, address, values.Length), address, values, ifWriteAccessRecord);
 
                 }
             }
@@ -209,11 +209,11 @@ namespace Garretor.Comms.Accessors
                     var shorts = bs.ToShorts();
                     //回写
                     var ret = this._ccLinkClient.WriteData(address, shorts);
-                    return HandleWriteResult(ret, address, value, ifWriteAccessRecord);
+                    return HandleWriteResult(RemoveCacheIfError(ret, address, 1), address, value, ifWriteAccessRecord);
                 }
                 else
                 {
-                    return HandleWriteResult(rRet, address, value, ifWriteAccessRecord);
+                    return HandleWriteResult(RemoveCacheIfError(rRet, address, 1), address, value, ifWriteAccessRecord);
                 }
             }
 
@@ -261,14 +261,33 @@ namespace Garretor.Comms.Accessors
                     var shortData = valuesCache.ToShorts();
                     //回写
                     var ret = this._ccLinkClient.WriteData(address, shortData);
-                    return HandleWriteResult(ret, address, values, ifWriteAccessRecord);
+                    return HandleWriteResult(RemoveCacheIfError(ret, address, values.Length), address, values, ifWriteAccessRecord);
                 }
                 else
                 {
-                    return HandleWriteResult(rRet, address, values, ifWriteAccessRecord);
+                    return HandleWriteResult(RemoveCacheIfError(rRet, address, values.Length), address, values, ifWriteAccessRecord);
                 }
             }
 
+        }
+
+        /// <summary>
+        /// 读取或写入失败时移除这些地址的缓存值,使相同值的重试再次写入
+        /// </summary>
+        /// <param name="result">通讯结果</param>
+        /// <param name="address">起始地址</param>
+        /// <param name="count">位的数量</param>
+        /// <returns>原通讯结果</returns>
+        private CCLinkResult RemoveCacheIfError(CCLinkResult result, CCLinkAddress address, int count)
+        {
+            if (result.IsError())
+            {
+                for (int i = 0; i < count; i++)
+                {
+                    _cache.TryRemove(new CCLinkAddress(address.Area, address.Address + i), out _);
+                }
+            }
+            return result;
         }
 
         public async Task<ExecuteResult> WriteBoolForceAsync(CCLinkAddress address, bool value, bool ifWriteAccessRecord = true)
