@@ -306,7 +306,13 @@ namespace Garretor.Comms.CCLink.Tests
             var cached = new Accessor(new CCLinkConfig { IP = "127.0.0.1", Port = _plc.Port, ReconnectInterval = 100, CacheConfig = new CacheConfig { CacheBlocks = new[] { new CacheBlockConfig { CacheBlockType = CacheBlockType.Read, Address = W(600), Count = 1 } } } }, Encoding.ASCII, _recorder, NullLogger<Accessor>.Instance);
             Garretor.Logging.LoggerFactory.Instance = NullLoggerFactory.Instance;
             _accessors.Add(cached);
-            Assert.True(WaitFor(() => log.Lines.ToArray().Any(l => l.StartsWith("Error"))));
+            Assert.True(WaitFor(() =>
+            {
+                lock (log.Lines)
+                {
+                    return log.Lines.Any(l => l.StartsWith("Error"));
+                }
+            }));
             _plc.Start(_plc.Port);
 
             Assert.True(WaitFor(() => data.Status == CCLinkClientStatus.Connected));
