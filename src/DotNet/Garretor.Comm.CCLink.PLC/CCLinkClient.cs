@@ -201,15 +201,14 @@ namespace Garretor.Comms.CCLink
                     // 在这里分解
                     List<Int16> total = new List<short>();
                     List<Byte> totalRecv = new List<byte>();
-                    CCLinkReadResult readDataResult;
-                    readDataResult = ReadDataPart(address, 960);
+                    CCLinkReadResult readDataResult = ReadDataPart(address, 960);
                     if (readDataResult.IsError()) return readDataResult;
                     total.AddRange(readDataResult.Data);
                     totalRecv.AddRange(readDataResult.TotalRecv);
                     readDataResult = ReadData(new CCLinkAddress(address.Area, address.Address + 960), (short)(count - 960));
                     if (readDataResult.IsError()) return readDataResult;
                     total.AddRange(readDataResult.Data);
-                    totalRecv.AddRange(readDataResult?.TotalRecv);
+                    totalRecv.AddRange(readDataResult.TotalRecv);
                     return new CCLinkReadResult(true, 0, totalRecv.ToArray(), total.ToArray());
                 }
             }
@@ -280,8 +279,7 @@ namespace Garretor.Comms.CCLink
                     //分解为每个960的数据
                     CCLinkWriteResult result = WriteDataPart(address, data.Take(960).ToArray());
                     if (result.IsError()) return result;
-                    var tmpResult = WriteData(new CCLinkAddress(address.Area, address.Address + 960), data.Skip(960).ToArray());
-                    return tmpResult;
+                    return WriteData(new CCLinkAddress(address.Area, address.Address + 960), data.Skip(960).ToArray());
                 }
             }
         }
@@ -295,7 +293,7 @@ namespace Garretor.Comms.CCLink
         {
             lock (_sync)
             {
-                short len = (short)(data.Length);
+                short len = (short)data.Length;
                 short reqLen = (short)(12 + data.Length * 2);
                 List<byte> request = new List<byte>()
                 {

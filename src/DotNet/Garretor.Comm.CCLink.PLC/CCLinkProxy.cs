@@ -107,7 +107,7 @@ namespace Garretor.Comms.CCLink
                 {
                     try
                     {
-                        Debug.WriteLine($"AcceptJob start.");
+                        Debug.WriteLine("AcceptJob start.");
                         var tcpClient = _tcpListener.AcceptTcpClient();
                         HandleNewTcpClientAsync(tcpClient);
                     }
@@ -143,7 +143,6 @@ namespace Garretor.Comms.CCLink
                     {
                         break;
                     }
-                    recv = null;
                 }
             }
             catch (Exception)

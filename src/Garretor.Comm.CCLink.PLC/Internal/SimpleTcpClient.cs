@@ -63,7 +63,7 @@ namespace Garretor.Comms.CCLink
 
                 if (se.SocketErrorCode == SocketError.TimedOut)
                 {
-                    _logger.LogInformation($"连接PLC失败。{_config?.IP}:{_config?.Port}");
+                    _logger.LogInformation($"连接PLC失败。{_config.IP}:{_config.Port}");
 
                     ReConnectAsync();
                 }
@@ -77,7 +77,7 @@ namespace Garretor.Comms.CCLink
 
         async Task ReConnectAsync()
         {
-            var task = Task.Run(() =>
+            await Task.Run(() =>
             {
                 lock (_sync)
                 {
@@ -106,10 +106,7 @@ namespace Garretor.Comms.CCLink
                 }
 
                 _isReConnecting = false;
-            });
-
-
-            await task.ConfigureAwait(false);
+            }).ConfigureAwait(false);
     }
         public void Close()
         {
