@@ -1,3 +1,4 @@
+using Garretor.Logging;
 using Garretor.Recorders;
 using Microsoft.Extensions.Logging;
 using System;
@@ -28,18 +29,15 @@ namespace Garretor.Comms.Accessors
 
             if (config.CacheConfig.Enable)
             {
-                _ccLinkClient = new Comms.CCLink.MemoryCCLinkClient(new Comms.CCLink.CCLinkClient(config), config);
+                _ccLinkClient = new MemoryCCLinkClient(new CCLinkClient(config), config);
             }
             else
             {
-                _ccLinkClient = new Comms.CCLink.CCLinkClient(config);
+                _ccLinkClient = new CCLinkClient(config);
             }
 
-            var signalAccessor = new SignalAccessor(base.Config, _ccLinkClient, recorder, Garretor.Logging.LoggerFactory.Instance.CreateLogger<SignalAccessor>());
-            var dataAccessor = new DataAccessor(base.Config, _ccLinkClient, recorder, Garretor.Logging.LoggerFactory.Instance.CreateLogger<DataAccessor>(), encoding);
-
-            SignalAccessor = signalAccessor;
-            DataAccessor = dataAccessor;
+            SignalAccessor = new SignalAccessor(Config, _ccLinkClient, recorder, LoggerFactory.Instance.CreateLogger<SignalAccessor>());
+            DataAccessor = new DataAccessor(Config, _ccLinkClient, recorder, LoggerFactory.Instance.CreateLogger<DataAccessor>(), encoding);
 
             Init();
             _ccLinkClient.StatusChanged += (sender, e) =>
