@@ -113,8 +113,8 @@ namespace Garretor.Comms.Accessors
                 str = str.PadRight(count.Value * 2, paddingChar);
             }
 
-            var arry = str.GetShorts(encoding: _encoding);
-            return WriteArray(address, new ArraySegment<short>(arry), ifWriteAccessRecord);
+            var shorts = str.GetShorts(encoding: _encoding);
+            return WriteArray(address, new ArraySegment<short>(shorts), ifWriteAccessRecord);
         }
 
         public async Task<ExecuteResult> WriteStringAsync(CCLinkAddress address, string str, int? count = null, char paddingChar = ' ', bool ifWriteAccessRecord = true)

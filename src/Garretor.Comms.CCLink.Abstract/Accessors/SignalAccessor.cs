@@ -111,8 +111,8 @@ namespace Garretor.Comms.Accessors
         {
             Check.RangeMin(nameof(count), count, 1);
 
-            short cntV = (short)Math.Ceiling(count / 16f);
-            var ret = this._ccLinkClient.ReadData(address, cntV);
+            short wordCount = (short)Math.Ceiling(count / 16f);
+            var ret = this._ccLinkClient.ReadData(address, wordCount);
 
             return HandleReadResult(ret, address, ret.IsError() ? null : ret.Data?.ToBools().Take(count).ToArray(), ifWriteAccessRecord);
 
@@ -131,7 +131,7 @@ namespace Garretor.Comms.Accessors
             {
                 if (address.Area == AreaType.W_Area && values.Length % 16 != 0)
                 {
-                    throw new Exception($"W区批量写入布尔值时,布尔值的数量必须为{16}的整数倍");
+                    throw new Exception("W区批量写入布尔值时,布尔值的数量必须为16的整数倍");
                 }
 
 
@@ -141,17 +141,17 @@ namespace Garretor.Comms.Accessors
                 for (int i = 0; i < values.Length; i++)
                 {
 
-                    var _address = new CCLinkAddress(address.Area, address.Address + i);
-                    if (_cache.TryGetValue(_address, out var v1))
+                    var bitAddress = new CCLinkAddress(address.Area, address.Address + i);
+                    if (_cache.TryGetValue(bitAddress, out var cachedValue))
                     {
-                        oldVal.Add(v1);
-                        _cache.TryUpdate(_address, values[i], !values[i]);
+                        oldVal.Add(cachedValue);
+                        _cache.TryUpdate(bitAddress, values[i], !values[i]);
                     }
                     else
                     {
                         oldVal.Add(false);
 
-                        _cache.TryAdd(_address, values[i]);
+                        _cache.TryAdd(bitAddress, values[i]);
                         ifWriteCache = true;
                     }
                 }
@@ -163,8 +163,8 @@ namespace Garretor.Comms.Accessors
                 }
 
                 //先读取周边数据,然后修改所需要改变的位,然后写入
-                short cntV = (short)Math.Ceiling(values.Length / 16f);
-                var rRet = this._ccLinkClient.ReadData(address, cntV);
+                short wordCount = (short)Math.Ceiling(values.Length / 16f);
+                var rRet = this._ccLinkClient.ReadData(address, wordCount);
                 if (!rRet.IsError())
                 {
                     var valuesCache=rRet.Data.ToBools();
@@ -195,9 +195,7 @@ namespace Garretor.Comms.Accessors
             {
                 if (!_cache.TryAdd(address, value))
                 {
-                    if (!_cache.TryUpdate(address, value, !value))
-                    {
-                    }
+                    _cache.TryUpdate(address, value, !value);
                 }
 
                 var rRet = this._ccLinkClient.ReadData(address, 1);
@@ -226,7 +224,7 @@ namespace Garretor.Comms.Accessors
             {
                 if (address.Area == AreaType.W_Area && values.Length % 16 != 0)
                 {
-                    throw new Exception($"W区批量写入布尔值时,布尔值的数量必须为{16}的整数倍");
+                    throw new Exception("W区批量写入布尔值时,布尔值的数量必须为16的整数倍");
                 }
 
 
@@ -236,24 +234,24 @@ namespace Garretor.Comms.Accessors
                 for (int i = 0; i < values.Length; i++)
                 {
 
-                    var _address = new CCLinkAddress(address.Area, address.Address + i);
-                    if (_cache.TryGetValue(_address, out var v1))
+                    var bitAddress = new CCLinkAddress(address.Area, address.Address + i);
+                    if (_cache.TryGetValue(bitAddress, out var cachedValue))
                     {
-                        oldVal.Add(v1);
-                        _cache.TryUpdate(_address, values[i], !values[i]);
+                        oldVal.Add(cachedValue);
+                        _cache.TryUpdate(bitAddress, values[i], !values[i]);
                     }
                     else
                     {
                         oldVal.Add(false);
 
-                        _cache.TryAdd(_address, values[i]);
+                        _cache.TryAdd(bitAddress, values[i]);
                         ifWriteCache = true;
                     }
                 }
 
                 //先读取周边数据,然后修改所需要改变的位,然后写入
-                short cntV = (short)Math.Ceiling(values.Length / 16f);
-                var rRet = this._ccLinkClient.ReadData(address, cntV);
+                short wordCount = (short)Math.Ceiling(values.Length / 16f);
+                var rRet = this._ccLinkClient.ReadData(address, wordCount);
                 if (!rRet.IsError())
                 {
                     var valuesCache = rRet.Data.ToBools();
