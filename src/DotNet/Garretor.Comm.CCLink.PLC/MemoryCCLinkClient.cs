@@ -142,7 +142,7 @@ namespace Garretor.Comms.CCLink
                     var blockAddress = address.Address / 16;
                     var offset = address.Address % 16;
                     var blockOffset = blockAddress - cacheBlockConfig.Address.Address / 16;
-                    short[] shortBits = null;
+                    short[] shortBits;
                     if (offset > 0)
                     {
                         shortBits = localBuffer.Skip(blockOffset).Take(count+1).ToArray();
@@ -190,7 +190,7 @@ namespace Garretor.Comms.CCLink
                     var blockAddress = address.Address / 16;
                     var offset = address.Address % 16;
                     var blockOffset = blockAddress - cacheBlockConfig.Address.Address / 16;
-                    short[] shortBits = null;
+                    short[] shortBits;
                     if (offset > 0)
                     {
                         shortBits = localBuffer.Skip(blockOffset).Take(data.Length+1).ToArray();
@@ -292,8 +292,8 @@ namespace Garretor.Comms.CCLink
         {
             _cts?.Cancel();
             _syncTask?.Wait();
-            _localBuffer?.Clear();
-            _syncLocks?.Clear();
+            _localBuffer.Clear();
+            _syncLocks.Clear();
         }
     }
 }
