@@ -64,7 +64,7 @@ namespace Garretor.Comms.CCLink.Tests
         private static CCLinkAddress B(int address) => new CCLinkAddress(AreaType.WY, address);
 
         [Fact]
-        public void J1_ConnectsReportsStatusAndCloses()
+        public void ConnectsReportsStatusAndCloses()
         {
             var seen = new System.Collections.Concurrent.ConcurrentQueue<CCLinkClientStatus>();
             var accessor = new Accessor(new CCLinkConfig { IP = "127.0.0.1", Port = _plc.Port }, Encoding.ASCII, _recorder, NullLogger<Accessor>.Instance);
@@ -82,7 +82,7 @@ namespace Garretor.Comms.CCLink.Tests
         }
 
         [Fact]
-        public async Task J2_WordReadsBackOnEveryWordArea()
+        public async Task WordReadsBackOnEveryWordArea()
         {
             var data = Open().DataAccessor;
             short value = -1234;
@@ -99,7 +99,7 @@ namespace Garretor.Comms.CCLink.Tests
         }
 
         [Fact]
-        public async Task J3_ArrayOverSeveralFramesRoundTrips()
+        public async Task ArrayOverSeveralFramesRoundTrips()
         {
             var data = Open().DataAccessor;
             var values = Enumerable.Range(0, 2000).Select(i => (short)(i * 7 - 5000)).ToArray();
@@ -114,7 +114,7 @@ namespace Garretor.Comms.CCLink.Tests
         }
 
         [Fact]
-        public async Task J4_StringsArePackedPaddedAndTrimmed()
+        public async Task StringsArePackedPaddedAndTrimmed()
         {
             var data = Open().DataAccessor;
 
@@ -129,7 +129,7 @@ namespace Garretor.Comms.CCLink.Tests
         }
 
         [Fact]
-        public async Task J5_ResetFillsTheRange()
+        public async Task ResetFillsTheRange()
         {
             var accessor = Open();
 
@@ -144,7 +144,7 @@ namespace Garretor.Comms.CCLink.Tests
         }
 
         [Fact]
-        public async Task J6_BitsKeepNeighboursAndSkipUnchangedWrites()
+        public async Task BitsKeepNeighboursAndSkipUnchangedWrites()
         {
             var accessor = Open();
             var bits = accessor.SignalAccessor;
@@ -176,7 +176,7 @@ namespace Garretor.Comms.CCLink.Tests
         }
 
         [Fact]
-        public void J7_ErrorEndCodeFailsAndIsLogged()
+        public void ErrorEndCodeFailsAndIsLogged()
         {
             var log = new ListLoggerFactory();
             var previous = Garretor.Logging.LoggerFactory.Instance;
@@ -201,7 +201,7 @@ namespace Garretor.Comms.CCLink.Tests
         }
 
         [Fact]
-        public void J8_RecordsOnlyWhenAsked()
+        public void RecordsOnlyWhenAsked()
         {
             var data = Open().DataAccessor;
 
@@ -214,7 +214,7 @@ namespace Garretor.Comms.CCLink.Tests
         }
 
         [Fact]
-        public void J9_CacheBlocksSyncWithThePlc()
+        public void CacheBlocksSyncWithThePlc()
         {
             var direct = Open(new CCLinkConfig { CacheConfig = new CacheConfig { Enable = false } }).DataAccessor;
             var cached = Open(new CCLinkConfig
@@ -257,7 +257,7 @@ namespace Garretor.Comms.CCLink.Tests
         }
 
         [Fact]
-        public void J10_ProxyForwardsFramesToThePlc()
+        public void ProxyForwardsFramesToThePlc()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -290,7 +290,7 @@ namespace Garretor.Comms.CCLink.Tests
         }
 
         [Fact]
-        public void J11_ReconnectsAfterThePlcComesBack()
+        public void ReconnectsAfterThePlcComesBack()
         {
             var data = Open(new CCLinkConfig { ReconnectInterval = 100 });
             data.DataAccessor.Write(W(600), 60);
